@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Threading;
 using UnityEngine;
 using SystemThread = System.Threading.Thread;
+using ResourceRequest = ZENRIVAN.ResourceSystem.Infrastructure.ResourceRequest;
 
 namespace ZENRIVAN.ResourceSystem
 {

@@ -63,7 +63,7 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ResourceFolderResourceProvid
             if (!_resourcePaths.ContainsKey(assetKey))
                 throw new KeyNotFoundException(nameof(assetKey));
 
-            var request = new LoadAssetRequest<TAssetType>(assetKey, null, onResponse, onProgress);
+            var request = new LoadAssetRequest<TAssetType>(assetKey, null, onResponse, onProgress, priority);
             // The actual load runs as a coroutine on the main thread, because it is started from
             // the worker thread and Resources.LoadAsync is a Unity call.
             request.ProcessAction = () =>
