@@ -17,8 +17,10 @@ namespace ZENRIVAN.ResourceSystem.Infrastructure
         internal override void Complete() 
         {
             base.Complete();
-            // Status is updated before the handler runs, so the handler sees IsFinished as true.
-            Response.Call();
+            // Status is updated before the handler runs, so the handler sees IsFinished as true. A
+            // failed request answers once, from Complete(Exception).
+            if (!HasErrors)
+                Response.Call();
         }
 
         internal override void Complete(Exception error)

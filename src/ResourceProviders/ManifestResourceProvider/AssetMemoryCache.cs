@@ -300,8 +300,8 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
             _loadingMap.Add(loadingRequest.AssetKey, loadingRequest);
             _loadingQueue.Add(loadingRequest);
 
-            // Sorted in ascending priority order, and DequeueLoadingRequest takes index 0, so the
-            // lowest enum value is loaded first.
+            // Sorted in descending priority order, and DequeueLoadingRequest takes index 0, so the
+            // highest priority is loaded first.
             _loadingQueue.Sort(CompareAssetLoadingRequests);
 
             // The entry is dropped from the map on completion, so a later request for the same key
@@ -384,7 +384,7 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
 
         private static int CompareAssetLoadingRequests(AssetLoadingRequest request1, AssetLoadingRequest request2)
         {
-            return request1.Priority.CompareTo(request2.Priority);
+            return request2.Priority.CompareTo(request1.Priority);
         }
 
         #endregion

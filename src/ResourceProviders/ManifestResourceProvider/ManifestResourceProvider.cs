@@ -390,10 +390,9 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
 
         public void Unload(List<string> assetKeys, ReferenceInfo referenceInfo)
         {
-            // Only assets in the list that hold this exact reference are released. A different
-            // referrer's hold on the same asset is left alone.
-            var unloadedAssets = _assetMemoryCache.UnloadAssets(info => 
-                assetKeys.Contains(info.Key) && info.ContainsReference(referenceInfo));
+            // Each listed asset releases this exact reference, and only the assets that nothing holds
+            // any more leave memory. A different referrer's hold on the same asset is left alone.
+            var unloadedAssets = assetKeys.Where(assetKey => _assetMemoryCache.UnloadAsset(assetKey, referenceInfo)).ToList();
             UnloadUnusedBundles(unloadedAssets);
         }
 
@@ -461,7 +460,7 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
                 return;
             
             var firstSceneInfo = Manifest.SceneInfos[_sceneManager.CurrentSceneName];
-            Unload(firstSceneInfo.Dependencies, new ReferenceInfo(_sceneManager.CurrentSceneReferrer, _sceneManager.CurrentSceneName));
+            Unload(Manifest.GetSceneDependencies(firstSceneInfo).Select(info => info.Name).ToList(), new ReferenceInfo(_sceneManager.CurrentSceneReferrer, _sceneManager.CurrentSceneName));
             _sceneManager.UnloadCurrentScene();
         }
 
@@ -528,7 +527,7 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
                 _sceneManager.LoadScene(sceneInfo.Name, referrer, progress =>
                 {
                     loadSceneRequest.OnProgress(0.7f + 0.3f * progress);
-                }, onSceneLoaded, LoadSceneMode.Single);
+                }, onSceneLoaded, loadSceneRequest.LoadSceneMode);
             };
             
             OnResponse onSceneDepsLoaded = response =>
