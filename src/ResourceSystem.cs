@@ -80,7 +80,7 @@ namespace ZENRIVAN.ResourceSystem
             // can start.
             Action onRequestCompleted = () =>
             {
-                _activeRequestsCount--;
+                Interlocked.Decrement(ref _activeRequestsCount);
                 NotifyWorkingThread();
             };
 
@@ -93,7 +93,7 @@ namespace ZENRIVAN.ResourceSystem
                     {
                         // The slot is counted before dequeuing, so a request that throws during
                         // processing still holds it until Complete fires.
-                        _activeRequestsCount++;
+                        Interlocked.Increment(ref _activeRequestsCount);
                         var request = _requestQueue.Dequeue();
 
                         request.Completed += onRequestCompleted;
@@ -116,8 +116,10 @@ namespace ZENRIVAN.ResourceSystem
 
                 lock (_lock)
                 {
-                    // The thread sleeps until AddRequest, a completion or Dispose pulses the lock.
-                    Monitor.Wait(_lock);
+                    // The thread sleeps until AddRequest, a completion or Dispose pulses the lock,
+                    // unless one of them came before the lock was taken.
+                    if (!_disposed && !(_requestQueue.Count > 0 && _activeRequestsCount < MaxRequestsCount))
+                        Monitor.Wait(_lock);
                 }
 
                 // Dispose is only noticed after a wake-up, so the loop stops after its next wait

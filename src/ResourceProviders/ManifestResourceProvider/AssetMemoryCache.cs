@@ -346,7 +346,8 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
                 }
                 catch (Exception exception)
                 {
-                    lock (_loadingQueue)
+                    // The cache is locked before the queue, in the order LoadAssets takes them.
+                    lock (_cachedAssets) lock (_loadingQueue)
                     {
                         queuedItem.OnLoadComplete(new ObjectResponse<Object>(exception));
                         // A request that fails to start is completed and skipped, and the
@@ -361,7 +362,7 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
                     yield return null;
                 }
 
-                lock (_loadingQueue)
+                lock (_cachedAssets) lock (_loadingQueue)
                 {
                     var asset = loadRequest.asset;
                     if (asset == null)
