@@ -143,7 +143,7 @@ namespace ZENRIVAN.ResourceSystem.Common
                 // only registered in the cache on success.
                 FileLoader.LoadFile(url, cachePath, 
                     loadFileProgress => 
-                        onRequestProgress(loadFileProgress * ProgressPartLoadFile),
+                        onRequestProgress(loadFileProgress),
                     downloadResponse =>
                     {
                         lock (_downloadRequests)
