@@ -19,8 +19,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
     /// </summary>
     internal sealed class TestGame : IDisposable
     {
-        private readonly string _cacheFolder;
-
+        public string CacheFolder { get; }
         public FileLoader FileLoader { get; }
         public JsonSerializer Serializer { get; } = new JsonSerializer();
         public ExternalResourceProvider ExternalProvider { get; }
@@ -32,10 +31,10 @@ namespace ZENRIVAN.ResourceSystem.Tests
         public TestGame(uint maxRequestsCount = 20, Func<IFileLoader, IFileLoader> wrapFileLoader = null)
         {
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
-            _cacheFolder = Path.Combine(Path.GetTempPath(), "resource-system-tests-" + Guid.NewGuid().ToString("N"));
+            CacheFolder = Path.Combine(Path.GetTempPath(), "resource-system-tests-" + Guid.NewGuid().ToString("N"));
             FileLoader = new FileLoader("Content");
             var fileLoader = wrapFileLoader?.Invoke(FileLoader) ?? FileLoader;
-            var fileCache = new FileCache(_cacheFolder);
+            var fileCache = new FileCache(CacheFolder);
             var fileInfoProvider = new FileCacheFileInfoProvider();
 
             ExternalProvider = new ExternalResourceProvider(fileLoader, fileCache, fileInfoProvider);
@@ -59,8 +58,8 @@ namespace ZENRIVAN.ResourceSystem.Tests
         public void Dispose()
         {
             ResourceSystem.Dispose();
-            if (Directory.Exists(_cacheFolder))
-                Directory.Delete(_cacheFolder, true);
+            if (Directory.Exists(CacheFolder))
+                Directory.Delete(CacheFolder, true);
         }
     }
 }
