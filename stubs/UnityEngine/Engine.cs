@@ -19,14 +19,16 @@ namespace UnityEngine
 
         /// <summary>
         /// Runs one frame: the operations started before it finish, then Update of each live
-        /// MonoBehaviour, then one step of each running coroutine.
+        /// MonoBehaviour, then one step of each coroutine that was running when the frame began.
         /// </summary>
         public static void RunFrame()
         {
             AsyncOperation[] operations;
             MonoBehaviour[] behaviours;
+            KeyValuePair<MonoBehaviour, IEnumerator>[] coroutines;
             lock (_lock)
             {
+                coroutines = _coroutines.ToArray();
                 operations = _operations.ToArray();
                 _operations.Clear();
                 _behaviours.RemoveAll(behaviour => behaviour == null);
@@ -48,10 +50,6 @@ namespace UnityEngine
                     Debug.LogException(exception.InnerException);
                 }
             }
-
-            KeyValuePair<MonoBehaviour, IEnumerator>[] coroutines;
-            lock (_lock)
-                coroutines = _coroutines.ToArray();
 
             foreach (var coroutine in coroutines)
             {
