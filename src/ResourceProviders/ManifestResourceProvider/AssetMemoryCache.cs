@@ -161,7 +161,7 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
                             {
                                 var assetBundle = asset.Value;
 
-                                loadingRequest = new AssetLoadingRequest(assetKey, assetBundle);
+                                loadingRequest = new AssetLoadingRequest(assetKey, assetBundle) { Priority = priority };
                                 EnqueueLoadingRequest(loadingRequest);
                             }
 
