@@ -64,9 +64,9 @@ namespace ZENRIVAN.ResourceSystem.Example
 
                 var greetingUrl = new Uri(Path.GetFullPath("Content/greeting.txt")).AbsoluteUri + "?hashCode=1";
                 var greeting = MainLoop.Wait<string>(done => resourceSystem.LoadExternal(greetingUrl, done));
-                Print(2, "LoadExternal(greeting.txt)", Describe(greeting, $"'{greeting.Object?.Trim()}', files downloaded: {fileLoader.LoadedFilesCount}"));
+                Print(2, "LoadExternal(greeting.txt)", Describe(greeting, $"'{greeting.Object?.Trim()}', files downloaded so far: {fileLoader.LoadedFilesCount}"));
                 greeting = MainLoop.Wait<string>(done => resourceSystem.LoadExternal(greetingUrl, done, loadMode: LoadMode.Offline));
-                Print(2, "LoadExternal(greeting.txt) again, Offline", Describe(greeting, $"'{greeting.Object?.Trim()}', files downloaded: {fileLoader.LoadedFilesCount}"));
+                Print(2, "LoadExternal(greeting.txt) again, Offline", Describe(greeting, $"'{greeting.Object?.Trim()}', files downloaded so far: {fileLoader.LoadedFilesCount}"));
                 var missingUrl = new Uri(Path.GetFullPath("Content/missing.txt")).AbsoluteUri + "?hashCode=1";
                 var missing = MainLoop.Wait<string>(done => resourceSystem.LoadExternal(missingUrl, done, loadMode: LoadMode.Offline));
                 Print(2, "LoadExternal(missing.txt), Offline (a harmless mistake)", Describe(missing, missing.Object));
@@ -130,13 +130,13 @@ namespace ZENRIVAN.ResourceSystem.Example
                 resourceSystem.UnloadUnused();
                 Print(8, "Destroy GameObject player, UnloadUnused()", "banner in memory: " + (banner.Object != null));
 
-                var sceneReferrer = new Referrer();
-                var scene = MainLoop.Wait(done => resourceSystem.LoadScene("forest", sceneReferrer, done));
+                var level = new GameObject("level");
+                var scene = MainLoop.Wait(done => resourceSystem.LoadScene("forest", level, done));
                 var tree = Peek(resourceSystem, "tree");
-                Print(9, "LoadScene(forest)", Describe(scene, "open: " + OpenScenes()));
-                scene = MainLoop.Wait(done => resourceSystem.LoadScene("castle", sceneReferrer, done));
+                Print(9, "LoadScene(forest, GameObject level)", Describe(scene, "open: " + OpenScenes()));
+                scene = MainLoop.Wait(done => resourceSystem.LoadScene("castle", level, done));
                 Print(9, "LoadScene(castle), Single", Describe(scene, $"open: {OpenScenes()}; shared tree kept: {tree != null}"));
-                scene = MainLoop.Wait(done => resourceSystem.LoadScene("forest", sceneReferrer, done, loadSceneMode: LoadSceneMode.Additive));
+                scene = MainLoop.Wait(done => resourceSystem.LoadScene("forest", level, done, loadSceneMode: LoadSceneMode.Additive));
                 Print(9, "LoadScene(forest), Additive", Describe(scene, "open: " + OpenScenes()));
                 resourceSystem.UnloadCurrentScene();
                 Print(9, "UnloadCurrentScene()", "open: " + OpenScenes());
