@@ -122,7 +122,7 @@ namespace ZENRIVAN.ResourceSystem
                         Monitor.Wait(_lock);
                 }
 
-                // Dispose is only noticed after a wake-up, so the loop stops after its next wait
+                // Dispose is only noticed between passes, so the loop stops after its current pass
                 // rather than at once.
                 if (_disposed)
                     continueWorking = false;

@@ -121,6 +121,9 @@ namespace ZENRIVAN.ResourceSystem.Tests
                 Assert.Throws<KeyNotFoundException>(() => game.ResourceSystem.LoadAsset("dragon", new Referrer(), ignore));
                 Assert.Throws<ArgumentNullException>(() => game.ResourceSystem.LoadAsset("hero", (IReferrer)null, ignore));
                 Assert.Throws<ArgumentNullException>(() => game.ResourceSystem.LoadAsset("hero", disposedReferrer, ignore));
+                var destroyedGameObject = new GameObject("destroyed");
+                Object.Destroy(destroyedGameObject);
+                Assert.Throws<ArgumentNullException>(() => game.ResourceSystem.LoadAsset("hero", destroyedGameObject, ignore));
                 var exception = Assert.Throws<Exception>(() => game.ResourceSystem.LoadAssets<Object>(new List<string> { "hero", "dragon" }, new Referrer(), response => { }));
                 Assert.Equal("1 of 2 requested assets not found in manifest:\ndragon", exception.Message);
             }

@@ -8,10 +8,14 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
     public class GameObjectReferrer : MonoBehaviour, IReferrer
     {
         /// <summary>
-        /// A GameObject keeps one referrer, so every load made for it holds the same reference.
+        /// A GameObject keeps one referrer, so every load made for it holds the same reference. A
+        /// missing or destroyed GameObject has none.
         /// </summary>
         public static GameObjectReferrer Create(GameObject gameObject)
         {
+            if (gameObject == null)
+                return null;
+
             var referrer = gameObject.GetComponent<GameObjectReferrer>();
             if (referrer == null)
                 referrer = gameObject.AddComponent<GameObjectReferrer>();
