@@ -122,7 +122,7 @@ namespace ZENRIVAN.ResourceSystem.Example
                 Print(8, "Two referrers hold hero, one unloads it", "hero in memory: " + (hero.Object != null));
                 resourceSystem.UnloadWithDependencies("hero", otherReferrer);
                 Print(8, "UnloadWithDependencies(hero) by the other", "hero in memory: " + (hero.Object != null));
-                var sword = Peek(resourceSystem, "sword");
+                var sword = Referrer.Peek(resourceSystem, "sword");
                 Print(8, "The first referrer still holds hero's dependencies", "sword in memory: " + (sword != null));
                 resourceSystem.Unload(new List<string> { "sword", "steel" }, new ReferenceInfo(referrer, "hero"));
                 Print(8, "Unload(sword, steel) of the first referrer's hero reference", "sword in memory: " + (sword != null));
@@ -132,7 +132,7 @@ namespace ZENRIVAN.ResourceSystem.Example
 
                 var level = new GameObject("level");
                 var scene = MainLoop.Wait(done => resourceSystem.LoadScene("forest", level, done));
-                var tree = Peek(resourceSystem, "tree");
+                var tree = Referrer.Peek(resourceSystem, "tree");
                 Print(9, "LoadScene(forest, GameObject level)", Describe(scene, "open: " + OpenScenes()));
                 scene = MainLoop.Wait(done => resourceSystem.LoadScene("castle", level, done));
                 Print(9, "LoadScene(castle), Single", Describe(scene, $"open: {OpenScenes()}; shared tree kept: {tree != null}"));
@@ -176,17 +176,6 @@ namespace ZENRIVAN.ResourceSystem.Example
         private static string InCache(ResourceSystem resourceSystem, ResourceSystemManifest manifest)
         {
             return string.Join(", ", manifest.BundleInfos.Values.Where(resourceSystem.IsInCache).Select(info => info.Name));
-        }
-
-        /// <summary>
-        /// An asset that is in memory, looked at without keeping a reference to it.
-        /// </summary>
-        private static Object Peek(ResourceSystem resourceSystem, string assetKey)
-        {
-            var probe = new Referrer();
-            var asset = resourceSystem.LoadAsset<Object>(assetKey, probe, response => { }).Resource;
-            resourceSystem.Unload(assetKey, probe);
-            return asset;
         }
 
         private static string OpenScenes()

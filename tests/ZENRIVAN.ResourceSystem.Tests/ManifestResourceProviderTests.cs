@@ -179,7 +179,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
                 var second = new Referrer();
                 var hero = LoadAsset(game, "hero", first);
                 LoadAsset(game, "hero", second);
-                var sword = Peek(game, "sword");
+                var sword = Referrer.Peek(game.ResourceSystem, "sword");
                 var player = new GameObject("player");
                 var banner = MainLoop.Wait<Object>(done => game.ResourceSystem.LoadAsset("banner", player, done)).Object;
 
@@ -225,8 +225,8 @@ namespace ZENRIVAN.ResourceSystem.Tests
             {
                 var referrer = new Referrer();
                 Assert.True(MainLoop.Wait(done => game.ResourceSystem.LoadScene("castle", referrer, done)).Success);
-                var tree = Peek(game, "tree");
-                var banner = Peek(game, "banner");
+                var tree = Referrer.Peek(game.ResourceSystem, "tree");
+                var banner = Referrer.Peek(game.ResourceSystem, "banner");
 
                 Assert.True(MainLoop.Wait(done => game.ResourceSystem.LoadScene("forest", referrer, done)).Success);
 
@@ -261,7 +261,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
             using (var game = new TestGame())
             {
                 MainLoop.Wait(done => game.ResourceSystem.LoadScene("forest", new Referrer(), done));
-                var leaf = Peek(game, "leaf");
+                var leaf = Referrer.Peek(game.ResourceSystem, "leaf");
 
                 game.ResourceSystem.UnloadCurrentScene();
 
@@ -274,17 +274,6 @@ namespace ZENRIVAN.ResourceSystem.Tests
         private static Object LoadAsset(TestGame game, string assetKey, IReferrer referrer)
         {
             return MainLoop.Wait<Object>(done => game.ResourceSystem.LoadAsset(assetKey, referrer, done)).Object;
-        }
-
-        /// <summary>
-        /// An asset in memory, looked at without keeping a reference to it.
-        /// </summary>
-        private static Object Peek(TestGame game, string assetKey)
-        {
-            var probe = new Referrer();
-            var asset = game.ResourceSystem.LoadAsset<Object>(assetKey, probe, response => { }).Resource;
-            game.ResourceSystem.Unload(assetKey, probe);
-            return asset;
         }
     }
 }
