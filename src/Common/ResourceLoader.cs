@@ -24,7 +24,7 @@ namespace ZENRIVAN.ResourceSystem.Common
         private const float ProgressPartLoadData = 1f - ProgressPartLoadFile;
 
         private readonly object _lock = new object();
-        private readonly Dictionary<LoadableContent, LoadRequestBase> _loadRequests;
+        private readonly Dictionary<(LoadableContent, Type), LoadRequestBase> _loadRequests;
         private readonly Dictionary<LoadableContent, DownloadRequest> _downloadRequests;
 
         public IFileLoader FileLoader { get; private set; }
@@ -37,7 +37,7 @@ namespace ZENRIVAN.ResourceSystem.Common
             FileCache = fileCache;
             FileCacheFileInfoProvider = fileCacheFileInfoProvider;
 
-            _loadRequests = new Dictionary<LoadableContent, LoadRequestBase>();
+            _loadRequests = new Dictionary<(LoadableContent, Type), LoadRequestBase>();
             _downloadRequests = new Dictionary<LoadableContent, DownloadRequest>();
         }
 
@@ -154,10 +154,11 @@ namespace ZENRIVAN.ResourceSystem.Common
                             }
 
                             // The request is removed before callbacks run, so a callback that asks
-                            // again starts a new download instead of joining this finished one.
+                            // again starts a new download instead of joining this finished one. The
+                            // callbacks run after the lock, as they may take the callers' own locks.
                             _downloadRequests.Remove(content);
-                            request.OnResponse(downloadResponse);
                         }
+                        request.OnResponse(downloadResponse);
                     });
             }
         }
@@ -170,11 +171,12 @@ namespace ZENRIVAN.ResourceSystem.Common
             Action<FileInfo, OnProgress, OnResponse<TDataType>> loadFromCache, OnProgress onProgress,
             OnResponse<TDataType> onResponse)
         {
-            lock (_loadRequests)
+            var key = (content, typeof(TDataType));
+            lock (_lock)
             {
-                _loadRequests.TryGetValue(content, out var prevLoadRequest);
+                _loadRequests.TryGetValue(key, out var prevLoadRequest);
                 // Only a running request of the same result type is joined. Loading the same
-                // content as data and as a bundle uses different request types.
+                // content as data and as a bundle runs two requests, under two keys.
                 if (prevLoadRequest is LoadRequest<TDataType> loadRequest)
                 {
                     loadRequest.ProgressChanged += onProgress;
@@ -185,16 +187,18 @@ namespace ZENRIVAN.ResourceSystem.Common
                 // The request is registered before the cache check, so callers that arrive during
                 // a cache read also join it.
                 loadRequest = new LoadRequest<TDataType>(content, onProgress, onResponse);
-                _loadRequests.Add(content, loadRequest);
+                _loadRequests.Add(key, loadRequest);
     
                 OnProgress onRequestProgress = progress => loadRequest.OnProgress(progress);
+                // As with downloads, the request is removed before callbacks run, and they run after
+                // the lock.
                 OnResponse<TDataType> onRequestResponse = response =>
                 {
                     lock (_lock)
                     {
-                        loadRequest.OnResponse(response);
-                        _loadRequests.Remove(content);
+                        _loadRequests.Remove(key);
                     }
+                    loadRequest.OnResponse(response);
                 };
             
                 var fileInfo =  FileCacheFileInfoProvider.GetFileInfo(content);

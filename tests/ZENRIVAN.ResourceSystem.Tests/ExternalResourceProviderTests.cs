@@ -109,6 +109,29 @@ namespace ZENRIVAN.ResourceSystem.Tests
         }
 
         [Fact]
+        public void ResourceLoader_RunsADataAndABundleLoadOfOneContent_AndAnswersALoadAskedForInAnAnswer()
+        {
+            using (var game = new TestGame())
+            {
+                var fileLoader = new DeferredFileLoader(game.FileLoader);
+                var resourceLoader = new ResourceLoader(fileLoader, new FileCache(game.CacheFolder), new FileCacheFileInfoProvider());
+                var content = game.Manifest.BundleInfos["props"];
+                var answers = new List<string>();
+
+                resourceLoader.LoadBundle(content, LoadMode.Online, progress => { }, response => answers.Add("bundle " + response.Object.name));
+                resourceLoader.LoadData(content, LoadMode.Online, progress => { }, response =>
+                {
+                    answers.Add("data");
+                    resourceLoader.LoadData(content, LoadMode.Offline, progress => { }, again => answers.Add("data again " + again.Success));
+                });
+                fileLoader.Release();
+
+                Assert.Equal(new[] { "bundle props", "data", "data again True" }, answers);
+                Assert.Single(fileLoader.Urls);
+            }
+        }
+
+        [Fact]
         public void Creation_FailsWithoutACreator_OnANullResult_AndOnTheWrongType()
         {
             using (var game = new TestGame())
