@@ -11,6 +11,8 @@ namespace UnityEngine
     /// </summary>
     public class AssetBundle : Object
     {
+        private static readonly List<AssetBundle> _loadedBundles = new List<AssetBundle>();
+
         private readonly List<string> _assetNames;
         private readonly Dictionary<string, Object> _assets = new Dictionary<string, Object>();
 
@@ -30,7 +32,20 @@ namespace UnityEngine
             }
 
             var assetNames = File.ReadAllLines(path).Select(line => line.Trim()).Where(line => line.Length > 0).ToList();
-            return new AssetBundle(Path.GetFileName(path), assetNames);
+            var bundle = new AssetBundle(Path.GetFileName(path), assetNames);
+            lock (_loadedBundles)
+                _loadedBundles.Add(bundle);
+            return bundle;
+        }
+
+        /// <summary>
+        /// There are no build settings here, so a scene can be opened only from a loaded bundle
+        /// that lists its name.
+        /// </summary>
+        internal static bool HoldsScene(string sceneName)
+        {
+            lock (_loadedBundles)
+                return _loadedBundles.Any(bundle => bundle._assetNames.Contains(sceneName, StringComparer.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -54,6 +69,9 @@ namespace UnityEngine
 
         public void Unload(bool unloadAllLoadedObjects)
         {
+            lock (_loadedBundles)
+                _loadedBundles.Remove(this);
+
             lock (_assets)
             {
                 if (unloadAllLoadedObjects)

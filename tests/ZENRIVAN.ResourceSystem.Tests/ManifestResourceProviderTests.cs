@@ -238,6 +238,12 @@ namespace ZENRIVAN.ResourceSystem.Tests
                 game.ResourceSystem.UnloadCurrentScene();
                 Assert.False(UnitySceneManager.GetSceneByName("forest").isLoaded);
                 Assert.True(tree == null);
+
+                // A scene that its bundle lacks can't be opened, and the load says so.
+                game.Manifest.SceneInfos["ruins"] = new SceneInfo("ruins");
+                game.Manifest.BundleInfos["ruins_scene"] = new BundleInfo("ruins_scene", new List<string> { "ruins" }) { DownloadUrl = "bundles/props", HashCode = "1" };
+                game.Manifest.Initialize();
+                Assert.True(MainLoop.Wait(done => game.ResourceSystem.LoadScene("ruins", referrer, done)).HasErrors);
             }
         }
 

@@ -87,6 +87,13 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
         yield break;
       }
 
+      // A scene that is neither in the build nor in a loaded bundle gives no operation.
+      if (loadOperation == null)
+      {
+        onResponse.Call(new Exception($"Scene '{sceneName}' can't be loaded"));
+        yield break;
+      }
+
       while (!loadOperation.isDone)
       {
         onProgress.Invoke(loadOperation.progress);

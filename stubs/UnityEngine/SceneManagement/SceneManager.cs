@@ -22,10 +22,17 @@ namespace UnityEngine.SceneManagement
         private static readonly List<string> _openScenes = new List<string>();
 
         /// <summary>
-        /// The scene opens when the operation finishes; Single closes the other open scenes.
+        /// The scene opens when the operation finishes; Single closes the other open scenes. A scene
+        /// that no loaded bundle holds gives no operation.
         /// </summary>
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
+            if (!AssetBundle.HoldsScene(sceneName))
+            {
+                Debug.LogError($"Scene '{sceneName}' is in no loaded asset bundle");
+                return null;
+            }
+
             return new AsyncOperation(() =>
             {
                 lock (_openScenes)
