@@ -183,9 +183,10 @@ namespace ZENRIVAN.ResourceSystem.Tests
                 var player = new GameObject("player");
                 var banner = MainLoop.Wait<Object>(done => game.ResourceSystem.LoadAsset("banner", player, done)).Object;
 
-                game.ResourceSystem.Unload("hero", first);
+                // Keys are matched in lower case, on unload as on load.
+                game.ResourceSystem.Unload("Hero", first);
                 Assert.True(hero != null);
-                game.ResourceSystem.UnloadWithDependencies("hero", second);
+                game.ResourceSystem.UnloadWithDependencies("Hero", second);
                 Assert.True(hero == null);
                 Assert.True(sword != null);
                 game.ResourceSystem.Unload(new List<string> { "sword", "steel" }, new ReferenceInfo(first, "hero"));

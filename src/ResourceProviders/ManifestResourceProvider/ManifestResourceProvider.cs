@@ -367,7 +367,8 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
         {
             var assetsToUnload = new List<string>();
             assetsToUnload.Add(assetKey);
-            Unload(assetsToUnload, new ReferenceInfo(referrer, assetKey));
+            // The reference is keyed in lower case, as LoadAsset keys it.
+            Unload(assetsToUnload, new ReferenceInfo(referrer, assetKey.ToLower()));
         }
         
         public void Unload(string assetKey, ReferenceInfo referenceInfo)
@@ -379,12 +380,12 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
         
         public void UnloadWithDependencies(string assetKey, IReferrer referrer)
         {
-            UnloadWithDependencies(assetKey, new ReferenceInfo(referrer, assetKey));
+            UnloadWithDependencies(assetKey, new ReferenceInfo(referrer, assetKey.ToLower()));
         }
         
         public void UnloadWithDependencies(string assetKey, ReferenceInfo referenceInfo)
         {
-            var assetDependencies = Manifest.GetAssetWithDependencies(assetKey).Select(info => info.Name).ToList();
+            var assetDependencies = Manifest.GetAssetWithDependencies(assetKey.ToLower()).Select(info => info.Name).ToList();
             Unload(assetDependencies, referenceInfo);
         }
 
