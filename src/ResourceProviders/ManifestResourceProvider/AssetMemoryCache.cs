@@ -317,8 +317,13 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
         {
             lock (_loadingQueue)
             {
+                // The slot is released only when the queue is found empty, under the same lock, so
+                // an item queued right after finds the slot free and ProcessQueue starts a loader.
                 if (_loadingQueue.Count == 0)
+                {
+                    _activeLoadings--;
                     return null;
+                }
 
                 var result = _loadingQueue[0];
                 _loadingQueue.RemoveAt(0);
@@ -377,10 +382,6 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
                 // Waits one frame between assets.
                 yield return null;
             }
-
-            // The slot is released only when the queue is found empty.
-            lock (_loadingQueue)
-                _activeLoadings--;
         }
 
         private static int CompareAssetLoadingRequests(AssetLoadingRequest request1, AssetLoadingRequest request2)
