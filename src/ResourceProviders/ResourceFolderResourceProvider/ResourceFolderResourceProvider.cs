@@ -161,9 +161,9 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ResourceFolderResourceProvid
                 yield return null;
             }
 
-            // A wrong type is reported the same way as a missing asset, because the cast yields
-            // null.
-            var asset = resourceRequest.asset as TAsset;
+            // A missing asset fails here. The request's own Complete takes the asset, or a component
+            // of the requested type on a GameObject asset, and names both types when neither fits.
+            var asset = resourceRequest.asset;
             if (asset == null)
                 request.Complete(new Exception($"Can't load asset '{request.AssetKey}'"));
             else
