@@ -91,6 +91,13 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
         }
       };
 
+      // An empty list answers at once, as no bundle is left to answer.
+      if (bundlesCount == 0)
+      {
+        onResponse.Call(loadedBundles);
+        return;
+      }
+
       // Already cached bundles complete at once without a new download.
       lock (_bundles)
       {
@@ -102,6 +109,7 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
           BundleInfo bundleInfo = bundleInfos[index];
           if (_bundles.ContainsKey(bundleInfo))
           {
+            bundlesProgress[index] = 1;
             onBundleLoaded(index, new ObjectResponse<AssetBundle>(_bundles[bundleInfo]));
             continue;
           }
