@@ -95,6 +95,13 @@ namespace ZENRIVAN.ResourceSystem
                         // processing still holds it until Complete fires.
                         Interlocked.Increment(ref _activeRequestsCount);
                         var request = _requestQueue.Dequeue();
+                        // A request cancelled after the count was read leaves nothing to dequeue,
+                        // and its slot is given back.
+                        if (request == null)
+                        {
+                            Interlocked.Decrement(ref _activeRequestsCount);
+                            continue;
+                        }
 
                         request.Completed += onRequestCompleted;
                         try
