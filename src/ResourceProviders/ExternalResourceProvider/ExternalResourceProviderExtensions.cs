@@ -18,8 +18,8 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ExternalResourceProvider
       LoadMode loadMode = LoadMode.Default) where TResourceType : class
     {
       // The provider must already be registered on the resource system for these calls to work.
-      var request = resourceSystem.GetResourceProvider<ExternalResourceProvider>();
-      return request.LoadExternal(url, onResponse, onProgress, priority, loadMode);
+      var provider = resourceSystem.GetResourceProvider<ExternalResourceProvider>();
+      return provider.LoadExternal(url, onResponse, onProgress, priority, loadMode);
     }
 
     /// <summary>
@@ -29,8 +29,8 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ExternalResourceProvider
       OnResponse<TContentResourceType> response, OnProgress onProgress = null, RequestPriority priority = RequestPriority.Medium,
       LoadMode loadMode = LoadMode.Default) where TContentType : LoadableContent where TContentResourceType : class
     {
-      var request = resourceSystem.GetResourceProvider<ExternalResourceProvider>();
-      return request.LoadExternal(content, response, onProgress, priority, loadMode);
+      var provider = resourceSystem.GetResourceProvider<ExternalResourceProvider>();
+      return provider.LoadExternal(content, response, onProgress, priority, loadMode);
     }
 
     /// <summary>

@@ -460,8 +460,8 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
             if (string.IsNullOrEmpty(_sceneManager.CurrentSceneName))
                 return;
             
-            var firstSceneInfo = Manifest.SceneInfos[_sceneManager.CurrentSceneName];
-            Unload(Manifest.GetSceneDependencies(firstSceneInfo).Select(info => info.Name).ToList(), new ReferenceInfo(_sceneManager.CurrentSceneReferrer, _sceneManager.CurrentSceneName));
+            var currentSceneInfo = Manifest.SceneInfos[_sceneManager.CurrentSceneName];
+            Unload(Manifest.GetSceneDependencies(currentSceneInfo).Select(info => info.Name).ToList(), new ReferenceInfo(_sceneManager.CurrentSceneReferrer, _sceneManager.CurrentSceneName));
             _sceneManager.UnloadCurrentScene();
         }
 

@@ -151,8 +151,8 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ResourceFolderResourceProvid
         private IEnumerator LoadAsset<TAsset>(LoadAssetRequest<TAsset> request)
             where TAsset : class
         {
-            var manifestPath = _resourcePaths[request.AssetKey];
-            var resourceRequest = Resources.LoadAsync<Object>(manifestPath);
+            var resourcePath = _resourcePaths[request.AssetKey];
+            var resourceRequest = Resources.LoadAsync<Object>(resourcePath);
 
             // Progress is reported once per frame until Unity finishes the load.
             while (!resourceRequest.isDone)
@@ -177,17 +177,17 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ResourceFolderResourceProvid
                 throw new ArgumentNullException(nameof(assetKeys));
 
             var assetKeysCount = assetKeys.Count;
-            var clearAssetKeys = new List<string>();
+            var notFoundKeys = new List<string>();
             for (var i = 0; i < assetKeysCount; i++)
             {
                 // Only the lowered copy is checked; the caller's list is left unchanged.
                 var assetKey = assetKeys[i].ToLower();
                 if (!_resourcePaths.ContainsKey(assetKey))
-                    clearAssetKeys.Add(assetKey);
+                    notFoundKeys.Add(assetKey);
             }
             
-            if (clearAssetKeys.Count > 0)
-                throw new Exception($"{clearAssetKeys.Count} of {assetKeysCount} requested assets not found in manifest:\n{string.Join(",", clearAssetKeys)}");
+            if (notFoundKeys.Count > 0)
+                throw new Exception($"{notFoundKeys.Count} of {assetKeysCount} requested assets not found in manifest:\n{string.Join(",", notFoundKeys)}");
         }
     }
 }

@@ -40,17 +40,17 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider.Req
     /// </summary>
     public void Complete(UnityEngine.Object asset)
     {
-      TResourceType resourceType = asset as TResourceType;
-      if (resourceType == null)
+      TResourceType resource = asset as TResourceType;
+      if (resource == null)
       {
         GameObject gameObject = asset as GameObject;
         if (gameObject != null)
-          resourceType = gameObject.GetComponent<TResourceType>();
+          resource = gameObject.GetComponent<TResourceType>();
       }
 
       // A null asset gives a generic error; a non-null asset of the wrong type names both the
       // requested and the real type.
-      if (resourceType == null)
+      if (resource == null)
       {
         string error;
         if (asset == null)
@@ -61,7 +61,7 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider.Req
         Complete(new Exception(error));
       }
       else
-        Complete(resourceType);
+        Complete(resource);
     }
   }
 }
