@@ -120,7 +120,7 @@ namespace ZENRIVAN.ResourceSystem.Common
                 {
                     existingRequest.ProgressChanged += onProgress;
                     existingRequest.ResponseReceived += onResponse;
-                    return;;
+                    return;
                 }
                 
                 var fileInfo =  FileCacheFileInfoProvider.GetFileInfo(content);
@@ -134,16 +134,12 @@ namespace ZENRIVAN.ResourceSystem.Common
 
                 var request = new DownloadRequest(content, onProgress, onResponse);
                 _downloadRequests.Add(content, request);
-                
-                OnProgress onRequestProgress = progress => request.OnProgress(progress);
 
                 var cacheFolder = FileCache.GetCacheFolder();
                 var cachePath = Path.Combine(cacheFolder, fileInfo.Path);
                 // The file is written straight to its final location inside the cache folder and
                 // only registered in the cache on success.
-                FileLoader.LoadFile(url, cachePath, 
-                    loadFileProgress => 
-                        onRequestProgress(loadFileProgress),
+                FileLoader.LoadFile(url, cachePath, request.OnProgress,
                     downloadResponse =>
                     {
                         lock (_downloadRequests)

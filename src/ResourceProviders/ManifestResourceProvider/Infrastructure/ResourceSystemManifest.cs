@@ -138,9 +138,8 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider.Inf
         string assetDependencyName = assetNames[i];
         // A dependency missing from AssetInfos stops the whole lookup with an exception instead of
         // being skipped.
-        if (AssetInfos.TryGetValue(assetDependencyName, out AssetInfo _))
+        if (AssetInfos.TryGetValue(assetDependencyName, out AssetInfo dependencyAssetInfo))
         {
-          AssetInfo dependencyAssetInfo = AssetInfos[assetDependencyName];
           // Dependencies call back into GetAssetWithDependencies, so each dependency appears
           // before its own dependencies in the list.
           resultAssetInfos.AddRange(GetAssetWithDependencies(dependencyAssetInfo.Name));
