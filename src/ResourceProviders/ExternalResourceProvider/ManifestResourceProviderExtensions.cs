@@ -62,8 +62,8 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ExternalResourceProvider
                                                                                  RequestPriority priority = RequestPriority.Medium,
                                                                                  ReferenceInfo forceReferenceInfo = null) where TAssetType : class
         {
-            // onResponse is the untyped OnResponse; per the doc above it is called after each
-            // asset, not once for the whole batch.
+            // onResponse is the untyped OnResponse; it is called once, after every asset has
+            // loaded or failed.
             var resourceProvider = resourceSystem.GetResourceProvider<ManifestResourceProvider>();
             return resourceProvider.LoadAssets<TAssetType>(assetKeys, referrer, onResponse, onProgress, priority, forceReferenceInfo);
         }
@@ -88,7 +88,7 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ExternalResourceProvider
         {
             var resourceProvider = resourceSystem.GetResourceProvider<ManifestResourceProvider>();
             // Wraps the GameObject in a GameObjectReferrer so the reference is tied to that
-            // object's lifetime, per the summary.
+            // object's lifetime.
             return resourceProvider.LoadAsset(assetKey,
                                               GameObjectReferrer.Create(referrer),
                                               onResponse,

@@ -2,7 +2,7 @@ namespace ZENRIVAN.ResourceSystem.ResourceProviders.ManifestResourceProvider
 {
   /// <summary>
   /// Two references are equal when both the request key and the referrer match; the referrer is
-  /// compared by reference, and no matching GetHashCode override is shown.
+  /// compared by reference. There is no matching GetHashCode override.
   /// </summary>
   public class ReferenceInfo
   {
