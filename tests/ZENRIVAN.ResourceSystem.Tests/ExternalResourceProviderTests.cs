@@ -14,7 +14,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
     public class ExternalResourceProviderTests
     {
         [Fact]
-        public void Job2_LoadsByUrlOnTheMainThread_AndServesTheCacheAfterwards()
+        public void LoadsByUrlOnTheMainThread_AndServesTheCacheAfterwards()
         {
             using (var game = new TestGame())
             {
@@ -50,7 +50,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
         }
 
         [Fact]
-        public void Job3_LoadsTheManifestByContent()
+        public void LoadsTheManifestByContent()
         {
             using (var game = new TestGame())
             {
@@ -64,7 +64,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
         }
 
         [Fact]
-        public void Job4_IsInCache_ByUrlAndByContent_ChecksTheHash()
+        public void IsInCache_ByUrlAndByContent_ChecksTheHash()
         {
             using (var game = new TestGame())
             {

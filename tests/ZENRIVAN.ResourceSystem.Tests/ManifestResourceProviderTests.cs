@@ -22,7 +22,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
         #region Bundles
 
         [Fact]
-        public void Job5_LoadBundlesAndPreLoadAssets_DownloadTheBundlesOfTheAssetsAndTheirDependencies()
+        public void LoadBundlesAndPreLoadAssets_DownloadTheBundlesOfTheAssetsAndTheirDependencies()
         {
             using (var game = new TestGame())
             {
@@ -64,7 +64,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
         }
 
         [Fact]
-        public void Job6_LoadBundlesIntoMemory_ServesTheirAssetsWithoutTheCache()
+        public void LoadBundlesIntoMemory_ServesTheirAssetsWithoutTheCache()
         {
             using (var game = new TestGame())
             {
@@ -84,7 +84,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
         #region Assets
 
         [Fact]
-        public void Job7_LoadAsset_LoadsItsBundles_ReportsProgress_AndAnswersAtOnceFromMemory()
+        public void LoadAsset_LoadsItsBundles_ReportsProgress_AndAnswersAtOnceFromMemory()
         {
             using (var game = new TestGame())
             {
@@ -171,7 +171,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
         #region Unload
 
         [Fact]
-        public void Job8_Unload_ReleasesOneReference_AndDropsAssetsAndBundlesThatNothingHolds()
+        public void Unload_ReleasesOneReference_AndDropsAssetsAndBundlesThatNothingHolds()
         {
             using (var game = new TestGame())
             {
@@ -220,7 +220,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
         #region Scene
 
         [Fact]
-        public void Job9_LoadScene_Single_KeepsSharedDependencies_AndReleasesTheRest()
+        public void LoadScene_Single_KeepsSharedDependencies_AndReleasesTheRest()
         {
             using (var game = new TestGame())
             {

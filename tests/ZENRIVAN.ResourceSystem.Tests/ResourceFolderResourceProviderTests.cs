@@ -12,7 +12,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
     public class ResourceFolderResourceProviderTests
     {
         [Fact]
-        public void Job10_LoadsAssetsByTheirKeys_AndUnloadsUnusedOnes()
+        public void LoadsAssetsByTheirKeys_AndUnloadsUnusedOnes()
         {
             using (var game = new TestGame())
             {

@@ -9,7 +9,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
     public class ResourceSystemManifestTests
     {
         [Fact]
-        public void Job11_IndexesBundles_AndResolvesDependencies()
+        public void IndexesBundles_AndResolvesDependencies()
         {
             using (var game = new TestGame())
             {

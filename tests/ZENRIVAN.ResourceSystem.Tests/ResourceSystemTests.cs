@@ -13,7 +13,7 @@ namespace ZENRIVAN.ResourceSystem.Tests
     public class ResourceSystemTests
     {
         [Fact]
-        public void Job1_RunsQueuedRequestsByPriorityWithinTheCap()
+        public void RunsQueuedRequestsByPriorityWithinTheCap()
         {
             using (var game = new TestGame(maxRequestsCount: 1))
             {
